@@ -1,0 +1,26 @@
+using Android;
+using Android.Content;
+using Android.OS;
+
+namespace DalleLia.Droid
+{
+    public class BatteryOptimizationService : IBatteryOptimizationService
+    {
+        public void OpenBatteryOptimizationSettings()
+        {
+            var intent = new Intent();
+            intent.SetAction(Android.Provider.Settings.ActionIgnoreBatteryOptimizationSettings);
+            Xamarin.Forms.Forms.Context.StartActivity(intent);
+        }
+
+        public bool IsBatteryOptimizationEnabled()
+        {
+            if ((int)Build.VERSION.SdkInt >= 23) // Android 6.0+
+            {
+                var powerManager = (PowerManager)Xamarin.Forms.Forms.Context.GetSystemService(Context.PowerService);
+                return !powerManager.IsIgnoringBatteryOptimizations(Xamarin.Forms.Forms.Context.PackageName);
+            }
+            return false;
+        }
+    }
+}
