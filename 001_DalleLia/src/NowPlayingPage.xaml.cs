@@ -25,42 +25,6 @@ using Application = Xamarin.Forms.Application;
 
 namespace DalleLia
 {
-    public class PlayingInfo
-    {
-        public string onAirNowPlayingArtist { get; set; }
-        public string onAirNowPlayingImage { get; set; }
-        public string onAirNowPlayingTitle { get; set; }
-        public string MainBackgroundImg { get; set; }
-        public string onAirShow { get; set; }
-        public string onAirShowImage { get; set; }
-    }
-
-    public class SHOUTCASTSERVER
-    {
-        public string CURRENTLISTENERS { set; get; }
-        public string PEAKLISTENERS { set; get; }
-        public string MAXLISTENERS { set; get; }
-        public string REPORTEDLISTENERS { set; get; }
-        public string AVERAGETIME { set; get; }
-        public string SERVERGENRE { set; get; }
-        public string SERVERURL { set; get; }
-        public string SERVERTITLE { set; get; }
-        public string VERSION { set; get; }
-        public string STREAMSTATUS { set; get; }
-        public string BITRATE { set; get; }
-        public string SAMPLERATE { set; get; }
-
-        public string CHANNELS { set; get; }
-        public string AUDIOINFO { set; get; }
-
-        public string BACKUPLINK { set; get; }
-        public string BACKUPTIME { set; get; }
-
-        public string SONGTITLE { get; set; }
-        public string SONGURL { get; set; }
-
-    }
-
     [XmlRoot(Namespace = "http://xspf.org/ns/0/")]
     public class location
     {
@@ -500,6 +464,8 @@ namespace DalleLia
             if (_Station != null && !string.IsNullOrEmpty(_Station.Stream))
             {
                 ViewModel.Play(_Station.Stream);
+                Preferences.Set("RateCounter", Preferences.Get("RateCounter", 0) + 1);
+                CanRateApp();
             }
             else
             {
