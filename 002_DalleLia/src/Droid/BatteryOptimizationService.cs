@@ -2,6 +2,8 @@ using Android;
 using Android.Content;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(DalleLia.Droid.BatteryOptimizationService))]
+
 namespace DalleLia.Droid
 {
     public class BatteryOptimizationService : IBatteryOptimizationService

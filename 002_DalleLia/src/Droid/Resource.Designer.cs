@@ -13,6 +13,17 @@ namespace DalleLia.Droid {
 			}
 		}
 		
+		public partial class Drawable {
+			// aapt resource value: 0x7f080000
+			public const int mobile_off_512 = 2131230720;
+			
+			// aapt resource value: 0x7f080001
+			public const int radiowhitetransparent = 2131230721;
+			
+			private Drawable() {
+			}
+		}
+		
 		public partial class Xml {
 			// aapt resource value: 0x7f110000
 			public const int image_share_filepaths = 2131820544;
