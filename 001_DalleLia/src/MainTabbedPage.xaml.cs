@@ -176,7 +176,7 @@ namespace DalleLia
         private void CreateMenuItem(string BtnInternalName, string ButtonDefaultText, string ButtonDefaultImage, Station currentStation, List<StationButton> lstButtons, NavigationPage navigationPage, out StationButton menuItem)
         {
             if (lstButtons == null) lstButtons = new List<StationButton>();
-            menuItem = lstButtons.Where(x => x.buttonurl.ToLower() == BtnInternalName.ToLower()).FirstOrDefault();
+            menuItem = lstButtons.Where(x => x.url.ToLower() == BtnInternalName.ToLower()).FirstOrDefault();
             if (menuItem != null)
             {
                 navigationPage.IconImageSource = ImageSource.FromUri(new Uri(menuItem.buttonurl));

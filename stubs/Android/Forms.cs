@@ -91,7 +91,7 @@ namespace Xamarin.Forms.Platform.Android
         public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size == NamedSize.Small ? 12 : size == NamedSize.Large ? 20 : 14;
         public Color GetNamedColor(string name) => Color.Default;
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => http.GetStreamAsync(uri, cancellationToken);
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => new CacheFolder();
         public void OpenUriAction(Uri uri) => Console.WriteLine("[android] open " + uri);
         public void QuitApplication() => Console.WriteLine("[android] quit");
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 40));
@@ -115,6 +115,18 @@ namespace Xamarin.Forms.Platform.Android
         Timer timer;
         protected override void EnableTimer() => timer = new Timer(_ => Device.BeginInvokeOnMainThread(() => SendSignals()), null, 0, 16);
         protected override void DisableTimer() => timer?.Dispose();
+    }
+
+    /// <summary>The image cache's store: a folder under the local application data.</summary>
+    class CacheFolder : IIsolatedStorageFile
+    {
+        static string Full(string path) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "dallelia-cache", path);
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult<DateTimeOffset>(File.GetLastWriteTimeUtc(Full(path)));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
     }
 
     class SystemResources : ISystemResourcesProvider
