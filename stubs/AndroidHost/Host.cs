@@ -130,6 +130,8 @@ namespace AndroidHost
                 // What a renderer would do: the shown elements are on screen, so pending alerts go out.
                 foreach (VisualElement shown in Descendants(Application.Current).OfType<VisualElement>())
                     shown.IsPlatformEnabled = true;
+                for (Page shown = Application.Current.MainPage; shown != null; shown = (shown as IPageContainer<Page>)?.CurrentPage)
+                    shown.SendAppearing();
                 TabbedPage tabs = Tabs(Application.Current.MainPage);
                 if (tabs != null)
                     text.AppendLine("tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));

@@ -1,0 +1,180 @@
+// Runs the app as the host program does, against the station server started by stubs/with-server.sh.
+using System;
+using System.IO;
+using System.Linq;
+using AndroidHost;
+using DalleLia;
+using Xamarin.Essentials;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalleLia.Tests
+{
+    public class AppTests
+    {
+        const string NearFjord = "59.9,10.7", NearBergen = "60.4,5.3", NearNord = "63.4,10.4";
+        static readonly StringWriter log = new StringWriter();
+
+        static AppTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
+            var both = TextWriter.Synchronized(log);
+            Console.SetOut(both);
+            Console.SetError(both);
+        }
+
+        static string Log => log.ToString();
+
+        static Host Start(string location, bool offline = false)
+        {
+            Environment.SetEnvironmentVariable("DALLELIA_LOCATION", location);
+            Environment.SetEnvironmentVariable("DALLELIA_OFFLINE", offline ? "1" : null);
+            var host = new Host();
+            host.Start();
+            host.Execute("wait 3");
+            return host;
+        }
+
+        [Fact]
+        public void StartUpOpensClosestStationAndSavesIt()
+        {
+            string screen = Start(NearFjord).Show();
+            Assert.Contains("tabs: [Listen] | Message | Website | Events | Search", screen);
+            Assert.Equal("fjord-fm", App.Database.GetItemsAsync().Result.Single().accessToken);
+
+            screen = Start(NearNord).Show();
+            Assert.Contains("page: lstStations", screen);
+            Assert.Equal("nord-net", App.Database.GetItemsAsync().Result.Single().accessToken);
+        }
+
+        [Fact]
+        public void StationListTileOpensAndSavesThatStation()
+        {
+            Host host = Start(NearNord);
+            string screen = host.Show();
+            Assert.Contains("tile: Fjord FM", screen);
+            Assert.Contains("tile: Bergen Radio", screen);
+            screen = host.Execute("tap Bergen Radio");
+            Assert.Contains("tabs: [Live] | Message | Info | Website | Search", screen);
+            Assert.Equal("bergen-radio", App.Database.GetItemsAsync().Result.Single().accessToken);
+        }
+
+        [Fact]
+        public void OfflineStartOpensSavedStationElseShowsError()
+        {
+            Start(NearBergen);
+            Host host = Start(NearBergen, offline: true);
+            Assert.Contains("alert: Error: Error with Internet, Please check [OK]", host.Show());
+            string screen = host.Execute("answer OK");
+            Assert.Contains("tabs: [Live] | Message | Info | Website | Search", screen);
+
+            App.Database.DeleteAllAsync().Wait();
+            screen = Start(NearBergen, offline: true).Show();
+            Assert.Contains("page: SplashScreen", screen);
+            Assert.Contains("alert: Error: Error with Internet, Please check [OK]", screen);
+        }
+
+        [Fact]
+        public void NowPlayingReadsEachStreamKind()
+        {
+            string fjord = Start(NearFjord).Show();
+            Assert.Contains("labNowPlaying: Aurora - Runaway", fjord);
+            Assert.Contains("labShow: Morning Show", fjord);
+            Assert.Contains("NowPlayingImg: http://127.0.0.1:5180/art/runaway/100x100bb.jpg", fjord);
+
+            string bergen = Start(NearBergen).Show();
+            Assert.Contains("labNowPlaying: Sigrid - Strangers", bergen);
+            Assert.Contains("imgBackground: http://127.0.0.1:5180/art/strangers/500x500bb.jpg", bergen);
+            Assert.DoesNotContain("labShow", bergen);
+
+            Host host = Start(NearNord);
+            string nord = host.Execute("tap Nord Network");
+            host.Execute("wait 2");
+            Assert.Contains("labNowPlaying: a-ha" + Environment.NewLine + "Take On Me", host.Show().Replace("\n", Environment.NewLine));
+        }
+
+        [Fact]
+        public void PlayReadsTheStreamAndStopEndsIt()
+        {
+            Host host = Start(NearFjord);
+            string screen = host.Execute("tap play.png");
+            host.Execute("wait 2");
+            Assert.Contains("[media] receiving audio", Log);
+            Assert.Contains("[android] foreground 936: Local Radio Player - Listening Live [STOP]", Log);
+            Assert.Contains("BtnStop: stop.png", host.Show());
+
+            screen = host.Execute("tap stop.png");
+            Assert.Contains("[media] released", Log);
+            Assert.Contains("BtnPlay: play.png", screen);
+            Assert.DoesNotContain("BtnStop", screen);
+        }
+
+        [Fact]
+        public void MessageIsCheckedSentAndRemembersTheUser()
+        {
+            Host host = Start(NearFjord);
+            host.Execute("tab Message");
+            string screen = host.Execute("tap Send");
+            Assert.Contains("txtEmail (Email):  (background #FFFF0000)", screen);
+            host.Execute("type Email kari@example.no");
+            screen = host.Execute("tap Send");
+            Assert.Contains("txtName (Name):  (background #FFFF0000)", screen);
+            Assert.DoesNotContain("alert", screen);
+
+            host.Execute("type Name Kari");
+            host.Execute("type Message Play more Aurora");
+            host.Execute("pick Who to Message? News Desk");
+            screen = host.Execute("tap Send");
+            Assert.Contains("alert: Message: Your Message Has Been Sent [OK]", screen);
+            host.Execute("answer OK");
+            Assert.Equal("Kari", App.Database.GetUserAsync().Result.Single().Name);
+
+            host = Start(NearFjord);
+            Assert.Contains("txtEmail (Email): kari@example.no", host.Execute("tab Message"));
+        }
+
+        [Fact]
+        public void InfoShowsContentAndOpensBatterySettings()
+        {
+            Host host = Start(NearBergen);
+            string screen = host.Execute("tab Info");
+            Assert.Contains("webview Infowebview: Bergen Radio", screen);
+            Assert.Contains("webview Infowebview: https://bergenradio.example", host.Execute("tab Website"));
+
+            host.Execute("tab Info");
+            screen = host.Execute("tap Check Battery Optimisation");
+            Assert.Contains("alert: Improve App Performance", screen);
+            host.Execute("answer OK");
+            Assert.Contains("[android] start activity: android.settings.IGNORE_BATTERY_OPTIMIZATION_SETTINGS", Log);
+        }
+
+        [Fact]
+        public void RatePromptComesAfterCountedPlays()
+        {
+            Preferences.Set("RateCounter", 8);
+            Preferences.Set("RateCounterDelay", 0);
+            Host host = Start(NearFjord);
+            host.Execute("tap play.png");
+            Assert.DoesNotContain("Rate SelroFen", host.Execute("tap stop.png"));
+            host.Execute("tap play.png");
+            host.Execute("tap stop.png");
+            Assert.Contains("alert: Rate SelroFen: Would you like to rate SelroFen? [Rate Now] [Later]", host.Show());
+            host.Execute("answer Later");
+            Assert.Equal(10, Preferences.Get("RateCounterDelay", 0));
+
+            Preferences.Set("RateCounter", 19);
+            host.Execute("tap play.png");
+            host.Execute("tap stop.png");
+            host.Execute("answer Rate Now");
+            Assert.Contains("[Analytics] CATCH: com.android.vending", Log);
+        }
+
+        [Fact]
+        public void ReplaceLastOccurrenceChangesOnlyTheLast()
+        {
+            Assert.Equal("http://a/stream/stats", NowPlayingPage.ReplaceLastOccurrence("http://a/stream/stream", "stream", "stats"));
+            Assert.Equal("http://a/live", NowPlayingPage.ReplaceLastOccurrence("http://a/live", "stream", "stats"));
+        }
+    }
+}
