@@ -5,6 +5,9 @@ using System.Linq;
 using AndroidHost;
 using DalleLia;
 using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Application = Xamarin.Forms.Application;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -143,6 +146,16 @@ namespace DalleLia.Tests
             Assert.Contains("webview Infowebview: https://bergenradio.example", host.Execute("tab Website"));
 
             host.Execute("tab Info");
+            UiLoop.Main.Invoke(() =>
+            {
+                var info = (Info)((NavigationPage)((TabbedPage)Application.Current.MainPage).CurrentPage).CurrentPage;
+                var web = info.FindByName<WebView>("Infowebview");
+                var link = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, "tel://12345678");
+                ((IWebViewController)web).SendNavigating(link);
+            }).Wait();
+            host.Execute("wait 0.5");
+            Assert.Contains("[launcher] open tel://12345678", Log);
+
             screen = host.Execute("tap Check Battery Optimisation");
             Assert.Contains("alert: Improve App Performance", screen);
             host.Execute("answer OK");
@@ -168,6 +181,30 @@ namespace DalleLia.Tests
             host.Execute("tap stop.png");
             host.Execute("answer Rate Now");
             Assert.Contains("[Analytics] CATCH: com.android.vending", Log);
+        }
+
+        [Fact]
+        public void ShareHandsTheLinkOn()
+        {
+            Start(NearFjord);
+            UiLoop.Main.Invoke(() => ((MainTabbedPage)Application.Current.MainPage).ShareUri("https://fjordfm.example")).Wait();
+            Assert.Contains("[share] Share Web Link: https://fjordfm.example", Log);
+        }
+
+        [Fact]
+        public void ClosestStationIsNullWhenLookupFails()
+        {
+            Environment.SetEnvironmentVariable("DALLELIA_OFFLINE", "1");
+            Environment.SetEnvironmentVariable("DALLELIA_LOCATION", NearFjord);
+            Assert.Null(App.GetClosestStation().Result);
+
+            Environment.SetEnvironmentVariable("DALLELIA_OFFLINE", null);
+            Environment.SetEnvironmentVariable("DALLELIA_LOCATION", null);
+            Assert.Null(App.GetClosestStation().Result);
+            Assert.Contains("status code BadRequest", Log);
+
+            Assert.Null(App.GetClosestStation("no-such-station").Result);
+            Assert.Equal("Bergen Radio", App.GetClosestStation("bergen-radio").Result.Name);
         }
 
         [Fact]
