@@ -226,6 +226,7 @@ namespace DalleLia
             if (App.NowPlayingtimer != null)
             {
                 App.NowPlayingtimer.Stop();
+                App.NowPlayingtimer = null;
             }
 
             // Let's just save the favourite for tracking and recommendation purposes

@@ -27,12 +27,16 @@ namespace DalleLia.Tests
             Console.SetError(both);
         }
 
-        static string Log => log.ToString();
+        static int logStart;
+
+        // What was printed since the last start of the app.
+        static string Log => log.ToString().Substring(logStart);
 
         static Host Start(string location, bool offline = false)
         {
             Environment.SetEnvironmentVariable("DALLELIA_LOCATION", location);
             Environment.SetEnvironmentVariable("DALLELIA_OFFLINE", offline ? "1" : null);
+            logStart = log.ToString().Length;
             var host = new Host();
             host.Start();
             host.Execute("wait 3");
@@ -194,6 +198,7 @@ namespace DalleLia.Tests
         [Fact]
         public void ClosestStationIsNullWhenLookupFails()
         {
+            logStart = log.ToString().Length;
             Environment.SetEnvironmentVariable("DALLELIA_OFFLINE", "1");
             Environment.SetEnvironmentVariable("DALLELIA_LOCATION", NearFjord);
             Assert.Null(App.GetClosestStation().Result);
