@@ -4,10 +4,6 @@
 // (activities, notifications, foreground state, locks) is printed as one line.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Java.Lang
 {
