@@ -39,7 +39,7 @@ namespace DalleLia.Tests
             logStart = log.ToString().Length;
             var host = new Host();
             host.Start();
-            host.Execute("wait 3");
+            host.Execute("wait 4");
             return host;
         }
 
