@@ -21,7 +21,7 @@ namespace AndroidHost
     {
         readonly List<object> alerts = new List<object>();
 
-        public static async Task Main()
+        public static void Main()
         {
             var host = new Host();
             host.Start();
