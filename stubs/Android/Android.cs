@@ -1,9 +1,12 @@
 // Stand-in for the Android host (Mono.Android): contexts, intents, services, notifications, wifi lock,
 // audio focus and a MediaPlayer that really reads its data source over HTTP. Services are created
 // and driven by Context.StartService/StopService as Android would; what the system would show
-// (activities, notifications, foreground state, locks) is printed as one line.
+// (activities, notifications, foreground state, locks) is printed as one line. The device has the
+// store app (com.android.vending) installed; the foreground notification and its actions' pending
+// intents are kept, so the host can tap an action.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Java.Lang
 {
@@ -189,10 +192,12 @@ namespace Android.Content.PM
             public NameNotFoundException(string message) : base(message) { }
         }
 
-        // No app store is installed on this host.
+        // Only the store app is installed on this device.
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
-            throw new NameNotFoundException(packageName);
+            if (packageName != "com.android.vending")
+                throw new NameNotFoundException(packageName);
+            return new PackageInfo();
         }
     }
 }
@@ -236,15 +241,21 @@ namespace Android.App
         public virtual void OnCreate() { }
         public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.NotSticky;
         public abstract IBinder OnBind(Intent intent);
-        public virtual void OnDestroy() { }
+        public virtual void OnDestroy() { Shown = null; }
+
+        // The notification of the service that is in the foreground, while it is shown.
+        public static Notification Shown { get; private set; }
 
         public void StartForeground(int id, Notification notification)
         {
+            Shown = notification;
             Console.WriteLine("[android] foreground " + id + ": " + notification);
         }
 
         public void StopForeground(bool removeNotification)
         {
+            if (removeNotification)
+                Shown = null;
             Console.WriteLine("[android] foreground stopped");
         }
     }
@@ -254,10 +265,19 @@ namespace Android.App
 
     public class PendingIntent
     {
-        PendingIntent(Intent intent) { Intent = intent; }
+        readonly bool service;
+        PendingIntent(Intent intent, bool service) { Intent = intent; this.service = service; }
         public Intent Intent { get; }
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
-        public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, false);
+        public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, true);
+
+        public void Send()
+        {
+            if (service)
+                Application.Context.StartService(Intent);
+            else
+                Application.Context.StartActivity(Intent);
+        }
     }
 
     public enum NotificationImportance { Default = 3 }
@@ -279,8 +299,16 @@ namespace Android.App
     public class Notification
     {
         readonly string text;
-        public Notification(string text) { this.text = text; }
+        public Notification(string text, Action[] actions = null) { this.text = text; Actions = actions ?? new Action[0]; }
+        public Action[] Actions { get; }
         public override string ToString() => text;
+
+        public class Action
+        {
+            public Action(string title, PendingIntent actionIntent) { Title = title; ActionIntent = actionIntent; }
+            public string Title { get; }
+            public PendingIntent ActionIntent { get; }
+        }
 
         public class Builder
         {
@@ -305,15 +333,17 @@ namespace AndroidX.Core.App
     {
         public class Builder
         {
-            string title, content, actions = "";
+            string title, content;
+            readonly List<Notification.Action> actions = new List<Notification.Action>();
             public Builder(Context context, string channelId) { }
             public Builder SetOngoing(bool ongoing) => this;
             public Builder SetContentTitle(string title) { this.title = title; return this; }
             public Builder SetContentText(string text) { content = text; return this; }
             public Builder SetSmallIcon(int icon) => this;
-            public Builder AddAction(int icon, string title, PendingIntent intent) { actions += " [" + title + "]"; return this; }
+            public Builder AddAction(int icon, string title, PendingIntent intent) { actions.Add(new Notification.Action(title, intent)); return this; }
             public Builder SetContentIntent(PendingIntent intent) => this;
-            public Notification Build() => new Notification(title + " - " + content + actions);
+            public Notification Build() =>
+                new Notification(title + " - " + content + string.Concat(actions.Select(a => " [" + a.Title + "]")), actions.ToArray());
         }
     }
 }

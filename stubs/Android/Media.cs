@@ -30,8 +30,12 @@ namespace Android.Media
             void OnAudioFocusChange([GeneratedEnum] AudioFocus focusChange);
         }
 
+        // The listener that last requested the focus; focus changes go to it.
+        public static IOnAudioFocusChangeListener FocusListener { get; private set; }
+
         public AudioFocusRequest RequestAudioFocus(IOnAudioFocusChangeListener listener, Stream streamType, AudioFocus durationHint)
         {
+            FocusListener = listener;
             Console.WriteLine("[android] audio focus requested: " + durationHint);
             return AudioFocusRequest.Granted;
         }
@@ -72,7 +76,7 @@ namespace Android.Media
 
         public void SetAudioStreamType(Stream streamType) { }
         public void SetWakeMode(Context context, Android.OS.WakeLockFlags mode) { }
-        public void SetVolume(float left, float right) { }
+        public void SetVolume(float left, float right) { Console.WriteLine(FormattableString.Invariant($"[media] volume {left},{right}")); }
         public void SetOnErrorListener(IOnErrorListener listener) { errorListener = listener; }
 
         public Task SetDataSourceAsync(Context context, Android.Net.Uri uri)
@@ -145,7 +149,11 @@ namespace Android.Media
             });
         }
 
-        public void Pause() { IsPlaying = false; }
+        public void Pause()
+        {
+            IsPlaying = false;
+            Console.WriteLine("[media] paused after " + bytesRead + " bytes");
+        }
 
         public void Stop()
         {

@@ -1,8 +1,9 @@
 // Stand-in for the Android host program. It finds the MainLauncher activity by reflection, runs its
 // OnCreate on the UI loop, shows the current Forms page as text and reads typed commands:
 //   show | tap <text> | type <entry> <text> | pick <picker> <item> | tab <title> | back
-//   answer <alert button> | wait <seconds> | quit
-// Elements are named by their x:Name, their text, placeholder, title or image file.
+//   answer <alert button> | link <url> | notification <action> | focus <change> | wait <seconds> | quit
+// Elements are named by their x:Name, their text, placeholder, title or image file; the page's
+// toolbar items are tapped by their text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +11,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Android.App;
+using Android.Media;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -70,6 +72,12 @@ namespace AndroidHost
                 case "show":
                     return null;
                 case "tap":
+                    ToolbarItem item = page.ToolbarItems.FirstOrDefault(t => string.Equals(t.Text, rest, StringComparison.OrdinalIgnoreCase));
+                    if (item != null)
+                    {
+                        ((IMenuItemController)item).Activate();
+                        return null;
+                    }
                     Element target = Visible(page).FirstOrDefault(e => Names(e).Contains(rest, StringComparer.OrdinalIgnoreCase));
                     if (target is Button button)
                         ((IButtonController)button).SendClicked();
@@ -116,8 +124,27 @@ namespace AndroidHost
                         return "no alert with " + rest;
                     alerts.Remove(alert);
                     return null;
+                case "link":
+                    WebView web = Visible(page).OfType<WebView>().FirstOrDefault();
+                    if (web == null)
+                        return "no web view shown";
+                    ((IWebViewController)web).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, rest));
+                    return null;
+                case "notification":
+                    Notification.Action action = Service.Shown?.Actions.FirstOrDefault(a => string.Equals(a.Title, rest, StringComparison.OrdinalIgnoreCase));
+                    if (action == null)
+                        return "no notification action: " + rest;
+                    action.ActionIntent.Send();
+                    return null;
+                case "focus":
+                    if (AudioManager.FocusListener == null)
+                        return "nothing has requested audio focus";
+                    if (!Enum.TryParse(rest, true, out AudioFocus change))
+                        return "audio focus changes: " + string.Join(", ", Enum.GetNames<AudioFocus>());
+                    AudioManager.FocusListener.OnAudioFocusChange(change);
+                    return null;
                 default:
-                    return "commands: show, tap, type, pick, tab, back, answer, wait, quit";
+                    return "commands: show, tap, type, pick, tab, back, answer, link, notification, focus, wait, quit";
             }
         }
 
@@ -137,6 +164,8 @@ namespace AndroidHost
                     text.AppendLine("tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));
                 Page page = Current(Application.Current.MainPage);
                 text.AppendLine("page: " + page.GetType().Name + (string.IsNullOrEmpty(page.Title) ? "" : " " + page.Title));
+                if (page.ToolbarItems.Count > 0)
+                    text.AppendLine("toolbar: " + string.Join(" | ", page.ToolbarItems.Select(t => t.Text)));
                 foreach (Element element in Visible(page))
                 {
                     string line = Describe(element);

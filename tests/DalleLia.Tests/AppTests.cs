@@ -5,9 +5,6 @@ using System.Linq;
 using AndroidHost;
 using DalleLia;
 using Xamarin.Essentials;
-using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
-using Application = Xamarin.Forms.Application;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -101,20 +98,37 @@ namespace DalleLia.Tests
             Assert.Contains("labNowPlaying: a-ha" + Environment.NewLine + "Take On Me", host.Show().Replace("\n", Environment.NewLine));
         }
 
+        // What the app printed while the host ran the command.
+        static string Printed(Host host, string command)
+        {
+            int at = Log.Length;
+            host.Execute(command);
+            return Log.Substring(at);
+        }
+
         [Fact]
-        public void PlayReadsTheStreamAndStopEndsIt()
+        public void PlayReadsTheStreamFocusPausesAndStopEndsIt()
         {
             Host host = Start(NearFjord);
-            string screen = host.Execute("tap play.png");
+            host.Execute("tap play.png");
             host.Execute("wait 2");
             Assert.Contains("[media] receiving audio", Log);
             Assert.Contains("[android] foreground 936: Local Radio Player - Listening Live [STOP]", Log);
             Assert.Contains("BtnStop: stop.png", host.Show());
 
-            screen = host.Execute("tap stop.png");
+            Assert.Contains("[media] paused", Printed(host, "focus LossTransient"));
+            Assert.Contains("[android] foreground stopped", Log);
+            Assert.Contains("[media] playing", Printed(host, "focus Gain"));
+
+            string screen = host.Execute("tap stop.png");
             Assert.Contains("[media] released", Log);
             Assert.Contains("BtnPlay: play.png", screen);
             Assert.DoesNotContain("BtnStop", screen);
+
+            host.Execute("tap play.png");
+            string stopped = Printed(host, "notification STOP");
+            Assert.Contains("[media] stopped", stopped);
+            Assert.Contains("[android] wifi lock released", stopped);
         }
 
         [Fact]
@@ -150,15 +164,9 @@ namespace DalleLia.Tests
             Assert.Contains("webview Infowebview: https://bergenradio.example", host.Execute("tab Website"));
 
             host.Execute("tab Info");
-            UiLoop.Main.Invoke(() =>
-            {
-                var info = (Info)((NavigationPage)((TabbedPage)Application.Current.MainPage).CurrentPage).CurrentPage;
-                var web = info.FindByName<WebView>("Infowebview");
-                var link = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, "tel://12345678");
-                ((IWebViewController)web).SendNavigating(link);
-            }).Wait();
-            host.Execute("wait 0.5");
-            Assert.Contains("[launcher] open tel://12345678", Log);
+            Assert.Contains("[launcher] open tel://12345678", Printed(host, "link tel://12345678"));
+            Assert.Contains("[launcher] open fb://facewebmodal/f?https://www.facebook.com/kystradio",
+                Printed(host, "link https://www.facebook.com/kystradio"));
 
             screen = host.Execute("tap Check Battery Optimisation");
             Assert.Contains("alert: Improve App Performance", screen);
@@ -184,15 +192,15 @@ namespace DalleLia.Tests
             host.Execute("tap play.png");
             host.Execute("tap stop.png");
             host.Execute("answer Rate Now");
-            Assert.Contains("[Analytics] CATCH: com.android.vending", Log);
+            Assert.Contains("[android] start activity: android.intent.action.VIEW market://details?id=com.MibeVo.dallelia", Log);
         }
 
         [Fact]
-        public void ShareHandsTheLinkOn()
+        public void ShareItemSharesTheStation()
         {
-            Start(NearFjord);
-            UiLoop.Main.Invoke(() => ((MainTabbedPage)Application.Current.MainPage).ShareUri("https://fjordfm.example")).Wait();
-            Assert.Contains("[share] Share Web Link: https://fjordfm.example", Log);
+            Host host = Start(NearFjord);
+            Assert.Contains("toolbar: Share", host.Show());
+            Assert.Contains("[share] Listen to Fjord FM on SelroFen: https://selrofen.example", Printed(host, "tap Share"));
         }
 
         [Fact]
