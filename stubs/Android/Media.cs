@@ -39,6 +39,14 @@ namespace Android.Media
             Console.WriteLine("[android] audio focus requested: " + durationHint);
             return AudioFocusRequest.Granted;
         }
+
+        public AudioFocusRequest AbandonAudioFocus(IOnAudioFocusChangeListener listener)
+        {
+            if (FocusListener == listener)
+                FocusListener = null;
+            Console.WriteLine("[android] audio focus abandoned");
+            return AudioFocusRequest.Granted;
+        }
     }
 
     public class MediaMetadataRetriever
@@ -78,6 +86,8 @@ namespace Android.Media
         public void SetWakeMode(Context context, Android.OS.WakeLockFlags mode) { }
         public void SetVolume(float left, float right) { Console.WriteLine(FormattableString.Invariant($"[media] volume {left},{right}")); }
         public void SetOnErrorListener(IOnErrorListener listener) { errorListener = listener; }
+        // A live stream has no length to buffer toward, so no buffering updates are sent.
+        public void SetOnBufferingUpdateListener(IOnBufferingUpdateListener listener) { }
 
         public Task SetDataSourceAsync(Context context, Android.Net.Uri uri)
         {
@@ -256,8 +266,14 @@ namespace Android.Support.V4.Media.Session
         internal PlaybackStateCompat PlaybackState { get; private set; }
         internal MediaMetadataCompat Metadata { get; private set; }
 
-        public void SetPlaybackState(PlaybackStateCompat state) { PlaybackState = state; }
+        public void SetPlaybackState(PlaybackStateCompat state)
+        {
+            PlaybackState = state;
+            Console.WriteLine("[android] session state " + (Android.Media.Session.PlaybackStateCode)state.State);
+        }
+
         public void SetMetadata(MediaMetadataCompat metadata) { Metadata = metadata; }
+        public void Release() { Active = false; Console.WriteLine("[android] media session released"); }
 
         public class Token
         {

@@ -115,10 +115,15 @@ namespace DalleLia.Tests
             Assert.Contains("[media] receiving audio", Log);
             Assert.Contains("[android] foreground 936: Local Radio Player - Listening Live [STOP]", Log);
             Assert.Contains("BtnStop: stop.png", host.Show());
+            Assert.Contains("[android] session state Playing", Log);
 
-            Assert.Contains("[media] paused", Printed(host, "focus LossTransient"));
+            string paused = Printed(host, "focus LossTransient");
+            Assert.Contains("[media] paused", paused);
+            Assert.Contains("[android] session state Paused", paused);
             Assert.Contains("[android] foreground stopped", Log);
-            Assert.Contains("[media] playing", Printed(host, "focus Gain"));
+            string resumed = Printed(host, "focus Gain");
+            Assert.Contains("[media] playing", resumed);
+            Assert.Contains("[android] foreground 936: Local Radio Player - Listening Live [STOP]", resumed);
 
             string screen = host.Execute("tap stop.png");
             Assert.Contains("[media] released", Log);
@@ -129,6 +134,8 @@ namespace DalleLia.Tests
             string stopped = Printed(host, "notification STOP");
             Assert.Contains("[media] stopped", stopped);
             Assert.Contains("[android] wifi lock released", stopped);
+            Assert.Contains("[android] session state Stopped", stopped);
+            Assert.Contains("nothing has requested audio focus", host.Execute("focus Gain"));
         }
 
         [Fact]

@@ -5,8 +5,9 @@
  * sets the data source, requests audio focus, prepares asynchronously, takes a Wi-Fi lock and
  * posts a foreground notification; the Prepared handler then starts audio. The player, the paused
  * flag and the lock are shared state: Pause keeps the loaded stream so the next Play resumes it,
- * while Stop resets the player to idle and drops the lock so the next Play loads the source again.
- * Audio focus callbacks and player errors go through the same Stop and Pause paths, and failures
+ * while Stop resets the player to idle and drops the lock and the audio focus so the next Play
+ * loads the source again. Play, Pause and Stop publish the state to the media session. Audio focus
+ * callbacks and player errors go through the same Stop, Pause and Play paths, and failures
  * in the intent and focus handlers are reported to App Center Crashes with the station id.
  */
 using Android.App;
@@ -255,21 +256,27 @@ namespace DalleLia.Services
             player = new MediaPlayer();
             player.SetAudioStreamType(Android.Media.Stream.Music);
             player.SetWakeMode(ApplicationContext, WakeLockFlags.Partial);
-            player.Prepared += (sender, args) => player.Start();
+            player.Prepared += (sender, args) =>
+            {
+                player.Start();
+                UpdatePlaybackState((int)PlaybackStateCode.Playing);
+            };
             player.Completion += (sender, args) =>
             {
                 Stop();
             };
             player.SetOnErrorListener(this);
+            player.SetOnBufferingUpdateListener(this);
         }
 
         // Returning true marks the error handled, so MediaPlayer does not also raise Completion.
-        // Stop then resets the player, so a later Play can set the source again.
+        // Stop resets the player, so a later Play can set the source again; the session then shows
+        // the error.
         public bool OnError(MediaPlayer mp, [GeneratedEnum] MediaError what, int extra)
         {
-            UpdatePlaybackState((int)PlaybackStateCode.Error);
-
             Stop();
+
+            UpdatePlaybackState((int)PlaybackStateCode.Error);
             return true;
         }
 
@@ -281,6 +288,7 @@ namespace DalleLia.Services
             {
                 paused = false;
                 player.Start();
+                UpdatePlaybackState((int)PlaybackStateCode.Playing);
                 StartForeground();
                 UpdateMediaMetadataCompat();
             }
@@ -440,13 +448,18 @@ namespace DalleLia.Services
             if (null == player)
                 return;
 
+            // Only a playing stream is marked paused, so that after Stop the next Play loads the
+            // source again.
             if (player.IsPlaying)
+            {
                 player.Pause();
+                paused = true;
+                UpdatePlaybackState((int)PlaybackStateCode.Paused);
+            }
 
             // Removes the notification and leaves the foreground state while paused; the stream
             // and the Wi-Fi lock are kept.
             StopForeground(true);
-            paused = true;            
         }
 
         void Stop()
@@ -461,8 +474,10 @@ namespace DalleLia.Services
             // releases it.
             player.Reset();
             paused = false;
+            UpdatePlaybackState((int)PlaybackStateCode.Stopped);
             StopForeground(true);
             ReleaseWifiLock();
+            audioManager.AbandonAudioFocus(this);
         }
 
         void AquireWifiLock()
@@ -495,6 +510,9 @@ namespace DalleLia.Services
                 player.Release();
                 player = null;
             }
+            ReleaseWifiLock();
+            audioManager.AbandonAudioFocus(this);
+            mediaSessionCompat?.Release();
         }
 
         public void OnAudioFocusChange(AudioFocus focusChange)
@@ -519,16 +537,12 @@ namespace DalleLia.Services
                             player.SetVolume(0.1f, 0.1f);
                         break;
                     case AudioFocus.Gain:
-                        //We have gained focus
+                        //We have gained focus: a paused stream resumes as Play's resume branch does
                         if (player == null)
                             IntializePlayer();
 
-                        if (!player.IsPlaying)
-                        {
-                            player.Start();
-                            paused = false;
-                            
-                        }
+                        if (paused && !player.IsPlaying)
+                            Play();
 
                         player.SetVolume(1.0f, 1.0f);//Turn it up!
                         break;
