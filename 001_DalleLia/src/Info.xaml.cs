@@ -105,6 +105,9 @@ namespace DalleLia
 
             if (preParseUrl.Contains(appUrlPrefix) || preParseUrl.Contains(appUrlPrefix2) || preParseUrl.StartsWith(whatsappPrefix, StringComparison.InvariantCultureIgnoreCase) || preParseUrl.StartsWith(telPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
+                // The app, or else the browser, opens the link, so the webview doesn't load it. This is
+                // set before the first await, while the webview still reads it.
+                e.Cancel = true;
                 try
                 {
                     bool launched = await Launcher.TryOpenAsync(new Uri(preParseUrl));
@@ -113,7 +116,6 @@ namespace DalleLia
                         await Browser.OpenAsync(new Uri(url));
                         return;
                     }
-                    e.Cancel = true; // We've already loaded the app, we don't need the URL to load in the webview.
                 }
                 catch (Exception exc) when (exc.Message.StartsWith("No Activity found to handle Intent", StringComparison.InvariantCulture))
                 {

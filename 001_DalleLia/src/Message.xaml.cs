@@ -254,7 +254,8 @@ namespace DalleLia
                 }
                 catch (Exception)
                 {
-
+                    await DisplayAlert("Message", "Error Sending Message", "OK");
+                    return;
                 }
                 txtMessage.Text = "";
             }

@@ -489,7 +489,7 @@ namespace DalleLia
 
         async void Button_Clicked(object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(_Station.accessToken))
+            if (!string.IsNullOrEmpty(_Station?.accessToken))
             {
                 await Navigation.PushAsync(new Message(_Station));
             }
@@ -616,8 +616,11 @@ namespace DalleLia
                                         "<div class=\"radioplayer\" data-src=\"" + _Station.Stream + "\" data-autoplay=\"false\" data-playbutton=\"false\" data-volumeslider=\"false\" data-elapsedtime=\"false\" data-nowplaying=\"true\" data-showplayer=\"false\" data-volume=\"1\" data-showartwork=\"false\"></div>" +
                                         "<script>var player = $('.radioplayer').radiocoPlayer();</script>";
 
-                                    RadioCoNowPlaying.Source = hwvs;
-                                    RadioCoNowPlaying.IsVisible = true;
+                                    Device.BeginInvokeOnMainThread(() =>
+                                    {
+                                        RadioCoNowPlaying.Source = hwvs;
+                                        RadioCoNowPlaying.IsVisible = true;
+                                    });
 
                                     App.NowPlayingtimer.Stop();
 
@@ -669,7 +672,7 @@ namespace DalleLia
 
 
 
-                                            playingInfo = pp.FirstOrDefault();
+                                            playingInfo = pp?.FirstOrDefault();
                                             if (playingInfo != null)
                                             {
                                                 if (!String.IsNullOrEmpty(playingInfo.onAirNowPlayingArtist))
@@ -736,7 +739,7 @@ namespace DalleLia
                                     //MainBackgroundImg
                                     if (!String.IsNullOrEmpty(MainBackgroundImg))
                                     {
-                                        if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty).ToString() != MainBackgroundImg)
+                                        if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != MainBackgroundImg)
                                         {
                                             _thisPage.imgBackground.Source = ImageSource.FromUri(new Uri(MainBackgroundImg));
                                             _thisPage.imgBackground.IsVisible = true;
@@ -746,7 +749,7 @@ namespace DalleLia
                                     {
                                         if (!String.IsNullOrEmpty(_thisPage._Station.MainBackgroundImg))
                                         {
-                                            if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty).ToString() != _thisPage._Station.MainBackgroundImg)
+                                            if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != _thisPage._Station.MainBackgroundImg)
                                             {
                                                 _thisPage.imgBackground.Source = ImageSource.FromUri(new Uri(_thisPage._Station.MainBackgroundImg));
                                                 _thisPage.imgBackground.IsVisible = true;
@@ -870,7 +873,7 @@ namespace DalleLia
                         Analytics.TrackEvent("CATCH: GetScheduleInfo(DeserializeObject)", ErrorHolding);
                     }
 
-                    playingInfo = pp.FirstOrDefault();
+                    playingInfo = pp?.FirstOrDefault();
                     if (playingInfo != null)
                     {
                         if (!String.IsNullOrEmpty(playingInfo.onAirShow))
@@ -895,14 +898,14 @@ namespace DalleLia
 
         async Task ITunesNowPlaying(bool UseNewTheme, string NowPlaying)
         {
-            string CurrentUrl = "https://itunes.apple.com/search?term=" + NowPlaying;
+            string CurrentUrl = "https://itunes.apple.com/search?term=" + Uri.EscapeDataString(NowPlaying);
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             var _client = new RestClient(new Uri(CurrentUrl));
             var _request = new RestRequest();
 
-            var response = _client.Get(_request);
+            var response = await _client.GetAsync(_request);
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
@@ -943,6 +946,9 @@ namespace DalleLia
 
         private async void tbShare_Clicked(object sender, EventArgs e)
         {
+            if (_Station == null)
+                return;
+
             await Share.RequestAsync(new ShareTextRequest
             {
                 Uri = $"https://selrofen.example",

@@ -161,14 +161,14 @@ namespace DalleLia
                         // Add the label to row 1
                         G.Children.Add(L, 0, 1);
 
-                        if (!string.IsNullOrEmpty(st.Logo))
+                        if (!string.IsNullOrEmpty(st.Logo) && Uri.TryCreate(st.Logo, UriKind.Absolute, out Uri logo))
                         {
-                            // Add the logo to row 0
+                            // Add the logo to row 0; a logo that is no full address is left out
                             G.Children.Add(new Xamarin.Forms.Image
                             {
                                 Source = new UriImageSource
                                 {
-                                    Uri = new Uri(st.Logo),
+                                    Uri = logo,
                                     CachingEnabled = true,
                                     CacheValidity = new TimeSpan(5, 0, 0, 0)
                                 }

@@ -93,9 +93,11 @@ namespace DalleLia.Tests
             Assert.DoesNotContain("labShow", bergen);
 
             Host host = Start(NearNord);
-            string nord = host.Execute("tap Nord Network");
+            host.Execute("tap Nord Network");
             host.Execute("wait 2");
-            Assert.Contains("labNowPlaying: a-ha" + Environment.NewLine + "Take On Me", host.Show().Replace("\n", Environment.NewLine));
+            string nord = host.Show();
+            Assert.Contains("labNowPlaying: a-ha" + Environment.NewLine + "Take On Me", nord.Replace("\n", Environment.NewLine));
+            Assert.Contains("imgBackground: http://127.0.0.1:5180/img/nord-night.png", nord);
         }
 
         // What the app printed while the host ran the command.
@@ -160,6 +162,17 @@ namespace DalleLia.Tests
 
             host = Start(NearFjord);
             Assert.Contains("txtEmail (Email): kari@example.no", host.Execute("tab Message"));
+
+            // A saved station that the server no longer knows: the send fails and the text stays.
+            App.Database.DeleteAllAsync().Wait();
+            App.Database.SaveItemAsync(new Station { accessToken = "closed-fm", Name = "Closed FM" }).Wait();
+            host = Start("");
+            host.Execute("answer OK");
+            host.Execute("tab Message");
+            host.Execute("type Message Are you there?");
+            screen = host.Execute("tap Send");
+            Assert.Contains("alert: Message: Error Sending Message [OK]", screen);
+            Assert.Contains("txtMessage (Message): Are you there?", screen);
         }
 
         [Fact]
