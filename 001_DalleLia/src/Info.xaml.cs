@@ -114,7 +114,6 @@ namespace DalleLia
                     if (!launched)
                     {
                         await Browser.OpenAsync(new Uri(url));
-                        return;
                     }
                 }
                 catch (Exception exc) when (exc.Message.StartsWith("No Activity found to handle Intent", StringComparison.InvariantCulture))
