@@ -163,26 +163,17 @@ namespace DalleLia
                 }
                 catch (FeatureNotSupportedException fnsEx)
                 {
-                    Dictionary<string,string> Attributes=null;
-                    if (Attributes == null) Attributes = new Dictionary<string, string>();
-                    Attributes.Add("StationID", DedicatedApp);
-                    Crashes.TrackError(fnsEx, Attributes);
+                    Crashes.TrackError(fnsEx, new Dictionary<string, string> { { "StationID", DedicatedApp } });
                     // Handle not supported on device exception
                 }
                 catch (PermissionException pEx)
                 {
-                    Dictionary<string, string> Attributes = null;
-                    if (Attributes == null) Attributes = new Dictionary<string, string>();
-                    Attributes.Add("StationID", DedicatedApp);
-                    Crashes.TrackError(pEx, Attributes);
+                    Crashes.TrackError(pEx, new Dictionary<string, string> { { "StationID", DedicatedApp } });
                     // Handle permission exception
                 }
                 catch (Exception ex)
                 {
-                    Dictionary<string, string> Attributes = null;
-                    if (Attributes == null) Attributes = new Dictionary<string, string>();
-                    Attributes.Add("StationID", DedicatedApp);
-                    Crashes.TrackError(ex, Attributes);
+                    Crashes.TrackError(ex, new Dictionary<string, string> { { "StationID", DedicatedApp } });
                     // Unable to get location
                 }
             }
@@ -225,20 +216,14 @@ namespace DalleLia
                     {
                         // A non-OK status is only logged, and the method then falls through to
                         // return null.
-                        Dictionary<string, string> Attributes = null;
-                        if (Attributes == null) Attributes = new Dictionary<string, string>();
-                        Attributes.Add("StationID", DedicatedApp);
-                        Analytics.TrackEvent("GetStation.php response.StatusCode NOT OK: "+response.StatusCode.ToString(),Attributes);
+                        Analytics.TrackEvent("GetStation.php response.StatusCode NOT OK: "+response.StatusCode.ToString(), new Dictionary<string, string> { { "StationID", DedicatedApp } });
                     }
                 }
                 catch (Exception ex)
                 {
 
                     Analytics.TrackEvent("CATCH: " + ex.Message);
-                    Dictionary<string, string> Attributes = null;
-                    if (Attributes == null) Attributes = new Dictionary<string, string>();
-                    Attributes.Add("StationID", DedicatedApp);
-                    Crashes.TrackError(ex, Attributes);
+                    Crashes.TrackError(ex, new Dictionary<string, string> { { "StationID", DedicatedApp } });
                     return null;
                 }
             }
