@@ -556,7 +556,6 @@ namespace DalleLia
                     PlayingInfo playingInfo = null;
                     if (_Station.StreamType != null)
                     {
-                        var _thisPage = this;
                         string NowPLaying = String.Empty;
                         string NowShow = String.Empty;
                         string NowPLayingImg = String.Empty;
@@ -715,58 +714,58 @@ namespace DalleLia
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            string oldNowPlaying = _thisPage.labNowPlaying.Text;
+                            string oldNowPlaying = labNowPlaying.Text;
                             if (!String.IsNullOrEmpty(NowPLaying))
                             {
                                 if (oldNowPlaying != NowPLaying)
                                 {
                                     if (!String.IsNullOrEmpty(NowPLayingImg))
                                     {
-                                        if (_thisPage.NowPlayingImg.Source == null || _thisPage.NowPlayingImg.Source.GetValue(UriImageSource.UriProperty).ToString() != NowPLayingImg)
+                                        if (NowPlayingImg.Source == null || NowPlayingImg.Source.GetValue(UriImageSource.UriProperty).ToString() != NowPLayingImg)
                                         {
-                                            _thisPage.NowPlayingImg.FadeTo(0, 1000);
-                                            _thisPage.NowPlayingImg.Source = ImageSource.FromUri(new Uri(NowPLayingImg));
-                                            _thisPage.NowPlayingImg.IsVisible = true;
-                                            _thisPage.NowPlayingImg.FadeTo(1, 1000);
+                                            NowPlayingImg.FadeTo(0, 1000);
+                                            NowPlayingImg.Source = ImageSource.FromUri(new Uri(NowPLayingImg));
+                                            NowPlayingImg.IsVisible = true;
+                                            NowPlayingImg.FadeTo(1, 1000);
                                         }
                                     }
                                     else
                                     {
-                                        _thisPage.NowPlayingImg.IsVisible = false;
+                                        NowPlayingImg.IsVisible = false;
 
-                                        _thisPage.ITunesNowPlaying(UseNewTheme, Uri.UnescapeDataString(NowPLaying));
+                                        ITunesNowPlaying(UseNewTheme, Uri.UnescapeDataString(NowPLaying));
                                     }
                                     //MainBackgroundImg
                                     if (!String.IsNullOrEmpty(MainBackgroundImg))
                                     {
-                                        if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != MainBackgroundImg)
+                                        if (imgBackground.Source == null || imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != MainBackgroundImg)
                                         {
-                                            _thisPage.imgBackground.Source = ImageSource.FromUri(new Uri(MainBackgroundImg));
-                                            _thisPage.imgBackground.IsVisible = true;
+                                            imgBackground.Source = ImageSource.FromUri(new Uri(MainBackgroundImg));
+                                            imgBackground.IsVisible = true;
                                         }
                                     }
                                     else
                                     {
-                                        if (!String.IsNullOrEmpty(_thisPage._Station.MainBackgroundImg))
+                                        if (!String.IsNullOrEmpty(_Station.MainBackgroundImg))
                                         {
-                                            if (_thisPage.imgBackground.Source == null || _thisPage.imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != _thisPage._Station.MainBackgroundImg)
+                                            if (imgBackground.Source == null || imgBackground.Source.GetValue(UriImageSource.UriProperty)?.ToString() != _Station.MainBackgroundImg)
                                             {
-                                                _thisPage.imgBackground.Source = ImageSource.FromUri(new Uri(_thisPage._Station.MainBackgroundImg));
-                                                _thisPage.imgBackground.IsVisible = true;
+                                                imgBackground.Source = ImageSource.FromUri(new Uri(_Station.MainBackgroundImg));
+                                                imgBackground.IsVisible = true;
                                             }
                                         }
                                     }
 
-                                    _thisPage.labNowPlaying.IsVisible = true;
-                                    _thisPage.labNowPlaying.Text = Uri.UnescapeDataString(NowPLaying);
+                                    labNowPlaying.IsVisible = true;
+                                    labNowPlaying.Text = Uri.UnescapeDataString(NowPLaying);
 
 
                                 }
                             }
                             else
                             {
-                                _thisPage.labNowPlaying.IsVisible = false;
-                                _thisPage.NowPlayingImg.IsVisible = false;
+                                labNowPlaying.IsVisible = false;
+                                NowPlayingImg.IsVisible = false;
                             }
 
                             if (String.IsNullOrEmpty(NowShow) && String.IsNullOrEmpty(NowShowImg))
@@ -780,34 +779,34 @@ namespace DalleLia
                                 {
                                     Grid.SetRowSpan(imgStationLogo, 1);
 
-                                    _thisPage.labShow.Text = NowShow;
-                                    _thisPage.labShow.IsVisible = true;
+                                    labShow.Text = NowShow;
+                                    labShow.IsVisible = true;
                                     ShowGrid.IsVisible = true;
                                 }
                             }
                             else
                             {
-                                _thisPage.labShow.IsVisible = false;
+                                labShow.IsVisible = false;
                             }
 
                             if (!String.IsNullOrEmpty(NowShowImg))
                             {
                                 string ExistgIm = String.Empty;
-                                if (_thisPage.ShowImg.Source != null)
-                                    ExistgIm = _thisPage.ShowImg.Source.GetValue(UriImageSource.UriProperty).ToString();
+                                if (ShowImg.Source != null)
+                                    ExistgIm = ShowImg.Source.GetValue(UriImageSource.UriProperty).ToString();
 
-                                if (_thisPage.ShowImg.Source == null || ExistgIm != NowShowImg)
+                                if (ShowImg.Source == null || ExistgIm != NowShowImg)
                                 {
-                                    _thisPage.ShowGrid.IsVisible = true;
-                                    _thisPage.ShowImg.FadeTo(0, 1000);
-                                    _thisPage.ShowImg.Source = ImageSource.FromUri(new Uri(NowShowImg));
-                                    _thisPage.ShowImg.IsVisible = true;
-                                    _thisPage.ShowImg.FadeTo(1, 1000);
+                                    ShowGrid.IsVisible = true;
+                                    ShowImg.FadeTo(0, 1000);
+                                    ShowImg.Source = ImageSource.FromUri(new Uri(NowShowImg));
+                                    ShowImg.IsVisible = true;
+                                    ShowImg.FadeTo(1, 1000);
                                 }
                             }
                             else
                             {
-                                _thisPage.ShowImg.IsVisible = false;
+                                ShowImg.IsVisible = false;
                             }
                         });
                     }
