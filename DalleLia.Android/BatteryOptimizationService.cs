@@ -17,7 +17,7 @@ namespace DalleLia.Droid
 
         public bool IsBatteryOptimizationEnabled()
         {
-            if ((int)Build.VERSION.SdkInt >= 23) // Android 6.0+
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M) // Android 6.0+
             {
                 var powerManager = (PowerManager)Xamarin.Forms.Forms.Context.GetSystemService(Context.PowerService);
                 return !powerManager.IsIgnoringBatteryOptimizations(Xamarin.Forms.Forms.Context.PackageName);
