@@ -398,7 +398,7 @@ namespace DalleLia.Services
             Notification notification = null;
             // Android 8.0 and later need a notification channel, and creating an existing channel
             // id again changes nothing. Older versions get a notification without the stop button.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
 
                 var notificationChannelId = "com.MibeVo.dallelia";
@@ -413,10 +413,7 @@ namespace DalleLia.Services
                 // uses 0.
                 Intent stopRadioIntent = new Intent(ApplicationContext, typeof(StreamingBackgroundService));
                 stopRadioIntent.SetAction(StreamingBackgroundService.ActionStop);
-                PendingIntentFlags flags = PendingIntentFlags.UpdateCurrent;
-				flags = PendingIntentFlags.CancelCurrent;
-
-                PendingIntent stopRadioPendingIntent = PendingIntent.GetService(ApplicationContext, 1, stopRadioIntent, flags);
+                PendingIntent stopRadioPendingIntent = PendingIntent.GetService(ApplicationContext, 1, stopRadioIntent, PendingIntentFlags.CancelCurrent);
 
                 notification = notif.SetOngoing(true)
                     .SetContentTitle("Local Radio Player")
