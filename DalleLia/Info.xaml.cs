@@ -98,12 +98,11 @@ namespace DalleLia
             }
 
             string appUrlPrefix = "fb://";
-            string appUrlPrefix2 = "fb://";
             string whatsappPrefix = "whatsapp://";
             string telPrefix = "tel://";
 
 
-            if (preParseUrl.Contains(appUrlPrefix) || preParseUrl.Contains(appUrlPrefix2) || preParseUrl.StartsWith(whatsappPrefix, StringComparison.InvariantCultureIgnoreCase) || preParseUrl.StartsWith(telPrefix, StringComparison.InvariantCultureIgnoreCase))
+            if (preParseUrl.Contains(appUrlPrefix) || preParseUrl.StartsWith(whatsappPrefix, StringComparison.InvariantCultureIgnoreCase) || preParseUrl.StartsWith(telPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
                 // The app, or else the browser, opens the link, so the webview doesn't load it. This is
                 // set before the first await, while the webview still reads it.
