@@ -208,7 +208,7 @@ namespace DalleLia
 
             try
             {
-                string selectedname = (string)cmbEmailTo.Items[cmbEmailTo.SelectedIndex];
+                string selectedname = cmbEmailTo.Items[cmbEmailTo.SelectedIndex];
                  destemail = nameToEmail[selectedname];
 
             }
